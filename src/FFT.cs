@@ -187,8 +187,9 @@ namespace ServoMechanicalProperties
             Complex[] sample_ComplexSignalBUf2 = YW_to_ComplexYW(sample_SignalBUf2);
             sample_ComplexSignalBUf1 = DataAlgorithm_FFT(sample_ComplexSignalBUf1, fftN);
             sample_ComplexSignalBUf2 = DataAlgorithm_FFT(sample_ComplexSignalBUf2, fftN);
-            // Each spectrum is cut to its first N/2 bins and scaled by 2/N, and only magnitudes
-            // are kept. Both channels go through the same correction.
+            // Each spectrum is cut to its first N/2 bins and scaled by 2/N; the real and imaginary
+            // parts keep their signs, so the phase survives. Both channels go through the same
+            // correction.
             DataCorrection(ref sample_ComplexSignalBUf1);              //数据校正
             DataCorrection(ref sample_ComplexSignalBUf2);              //数据校正
 
@@ -285,21 +286,14 @@ namespace ServoMechanicalProperties
                 im[i] = data[i].I;
             }
             int length = re.Length;
-            double[] abs_re = new double[length];
-            double[] abs_im = new double[length];
-            for (int i = 0; i < length; i++)
-            {
-                abs_re[i] = System.Math.Abs(re[i]);
-                abs_im[i] = System.Math.Abs(im[i]);
-            }
             // After correction the array holds only the first N/2 bins.
             int total = length / 2;
             double[] mathadjor_re = new double[total];
             double[] mathadjor_im = new double[total];
             for (int i = 0; i < total; i++)
             {
-                mathadjor_re[i] = abs_re[i] / total;//除以N/2，修正FFT值的大小
-                mathadjor_im[i] = abs_im[i] / total;//除以N/2，修正FFT值的大小
+                mathadjor_re[i] = re[i] / total;//除以N/2，修正FFT值的大小
+                mathadjor_im[i] = im[i] / total;//除以N/2，修正FFT值的大小
             }
             re = mathadjor_re;
             im = mathadjor_im;

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace ServoMechanicalProperties.Tests
+{
+    public class MechanicalProConfigTests
+    {
+        //第100个频点：通道2为通道1的一半，滞后30度
+        private static MechanicalProConfig Sweep(double startPhase)
+        {
+            var config = new MechanicalProConfig(0);
+            var command = new List<double>();
+            var feedback = new List<double>();
+            for (int n = 0; n < 4096; n++)
+            {
+                double angle = 2 * Math.PI * 100 * n / 4096 + startPhase;
+                command.Add(Math.Cos(angle));
+                feedback.Add(0.5 * Math.Cos(angle - Math.PI / 6));
+            }
+            config.SamplingData.DataSampled.Add(command);
+            config.SamplingData.DataSampled.Add(feedback);
+            return config;
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(-Math.PI / 2)]
+        public void DataProcessGivesGainPhaseAndFrequencyWhereverTheSignalStarts(double startPhase)
+        {
+            var config = Sweep(startPhase);
+
+            config.DataProcess(true);
+
+            Assert.Equal(-6.02, config.SamplingData.DataSampled[0][100], 2);
+            Assert.Equal(-30, config.SamplingData.DataSampled[1][100], 2);
+            Assert.Equal(2048, config.SamplingData.Frequence.Count);
+            Assert.Equal(2047 * 4000.0 / 4096, config.SamplingData.Frequence[2047], 3);
+        }
+
+        [Fact]
+        public void MeanFilterSmoothsBothCurvesAndRefusesASpanLongerThanTheData()
+        {
+            var config = new MechanicalProConfig(0);
+            var data = new List<List<double>> { new List<double> { 0, 3, 0, 3, 0 }, new List<double> { 1, 1, 4, 1, 1 } };
+
+            var filtered = config.MeanFilter(data, 3);
+
+            Assert.Equal(new double[] { 0, 1, 2, 1, 0 }, filtered[0]);
+            Assert.Equal(new double[] { 1, 2, 2, 2, 1 }, filtered[1]);
+            Assert.Throws<ArgumentException>(() => config.MeanFilter(data, 6));
+        }
+
+        [Fact]
+        public void SaveDataProcessRestoresTheRawChannelsAndClearDataEmptiesTheSweep()
+        {
+            var config = Sweep(0);
+            var raw = config.SamplingData.DataSampled.Select(channel => channel.ToList()).ToList();
+            config.DataProcess(true);
+
+            config.SaveDataProcess();
+            Assert.Equal(raw, config.SamplingData.DataSampled);
+
+            config.ClearData();
+            Assert.Empty(config.SamplingData.DataSampled);
+            Assert.Empty(config.SamplingData.Dada_Refer1);
+            Assert.Empty(config.SamplingData.Frequence);
+        }
+    }
+}
