@@ -117,16 +117,16 @@ namespace ServoMechanicalProperties
             }
             return xin;
         }
-        /*将输出序列sz的每个值除以序列长度*/
+        /*求序列sz的均值，结果的每个值都是该均值*/
         static double[] YW_to_Mean(IList<double> sz)
         {
-            // Each element is divided by the count, so mean[i] is one sample's share of the
-            // average, not the average itself.
+            // Every element holds the average of sz, so subtracting it removes the DC level.
             int total = sz.Count;
             double[] mean = new double[total];
+            double average = System.Linq.Enumerable.Average(sz);
             for (int i = 0; i < total; i++)
             {
-                mean[i] = sz[i] / total;
+                mean[i] = average;
             }
             return mean;
         }
@@ -178,8 +178,7 @@ namespace ServoMechanicalProperties
             double[] mean2 = YW_to_Mean(sample_SignalBUf2);
             for (int i = 0; i < length; i++)
             {
-                // Subtracts only sz[i]/N from each sample, which scales the signal by (N-1)/N
-                // rather than removing the DC level.
+                // Each channel loses its mean, so bin 0 of its spectrum is zero.
                 sample_SignalBUf1[i] = sample_SignalBUf1[i] - mean1[i];
                 sample_SignalBUf2[i] = sample_SignalBUf2[i] - mean2[i];
             }

@@ -268,8 +268,8 @@ namespace ServoMechanicalProperties
                 Config.ClearData();
 
                 #region 微调更新率
-                // P8-23 is saved before it is forced to 100; the form closing writes the saved
-                // value back.
+                // P8-23 is saved before it is forced to 100; disabling and the form closing write
+                // the saved value back.
                 _p = InteractiveInterface.ReadSingleParam(SlaveAdd, _p);
                 _beforeSampPercent = _p.Value;
                 _p.Value = 100;
@@ -301,6 +301,9 @@ namespace ServoMechanicalProperties
                 grpTestMode.Enabled = true;
                 btnForward.Enabled = false;
                 Config.Reset();
+                // The next enable then saves the drive's own P8-23 and not the forced 100.
+                _p.Value = _beforeSampPercent;
+                InteractiveInterface.WriteSingleParam(SlaveAdd, _p);
             }
         }
 
@@ -478,6 +481,8 @@ namespace ServoMechanicalProperties
             // This keeps the values read from the drive, so closing restores them instead of
             // zeros.
             _historyConfig = list;
+            // P8-23 is saved as well, so closing without enabling writes back the drive's own value.
+            _beforeSampPercent = InteractiveInterface.ReadSingleParam(SlaveAdd, _p).Value;
         }
         #endregion
 

@@ -118,9 +118,19 @@ namespace ServoMechanicalProperties.Tests
         [Fact]
         public void CloseWithoutSweepResetsAndRestoresSavedParameters()
         {
-            var form = Open(new List<MechanicalProConfig>());
+            ServoDriveStandIn.Attach(1);
             Registers[ServoDriveStandIn.Address("P8-23")] = 20;
-            Find<Button>(form, "btnEnable").PerformClick();
+            var form = new MechanicalProConfigForm(new List<MechanicalProConfig>());
+            form.Show();
+            form.Close();
+            Assert.Equal(20, Reg("P8-23"));
+
+            form = new MechanicalProConfigForm(new List<MechanicalProConfig>());
+            form.Show();
+            var enable = Find<Button>(form, "btnEnable");
+            enable.PerformClick();
+            enable.PerformClick();
+            enable.PerformClick();
             form.Close();
 
             Assert.Equal(20, Reg("P8-23"));

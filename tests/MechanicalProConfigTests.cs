@@ -40,6 +40,21 @@ namespace ServoMechanicalProperties.Tests
         }
 
         [Fact]
+        public void DataProcessRemovesEachChannelsMean()
+        {
+            //周期为4的整数信号：通道1均值2，通道2均值6
+            var config = new MechanicalProConfig(0);
+            var command = Enumerable.Range(0, 4096).Select(n => 2.0 + new[] { 1, 0, -1, 0 }[n % 4]).ToList();
+            config.SamplingData.DataSampled.Add(command);
+            config.SamplingData.DataSampled.Add(command.Select(x => x + 4).ToList());
+
+            config.DataProcess(false);
+
+            Assert.True(double.IsNaN(config.SamplingData.DataSampled[0][0]));
+            Assert.Equal(0, config.SamplingData.DataSampled[0][1024], 6);
+        }
+
+        [Fact]
         public void MeanFilterSmoothsBothCurvesAndRefusesASpanLongerThanTheData()
         {
             var config = new MechanicalProConfig(0);
