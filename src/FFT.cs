@@ -202,7 +202,7 @@ namespace ServoMechanicalProperties
                 Complex complex = complex_division(sample_ComplexSignalBUf2[i], sample_ComplexSignalBUf1[i]);
                 // 10·log10 of the squared magnitude equals 20·log10 of the magnitude ratio, in dB.
                 amp.Add(10 * System.Math.Log10(System.Math.Pow(complex.R, 2) + System.Math.Pow(complex.I, 2)));
-                pha.Add(System.Math.Atan(complex.I / complex.R) / System.Math.PI * 180);
+                pha.Add(System.Math.Atan2(complex.I, complex.R) / System.Math.PI * 180);
             }
             amp_pha.Add(amp);
             amp_pha.Add(pha);

@@ -218,6 +218,8 @@ namespace ServoMechanicalProperties
         }
         private void cbxAxis_SelectedIndexChanged(object sender, EventArgs e)
         {
+            // Closing restores the parameters of the selected axis, so they are read from it.
+            ReadHistoryConfig();
             DataToUi();
         }
 

@@ -118,12 +118,15 @@ namespace ServoMechanicalProperties.Tests
         [Fact]
         public void CloseWithoutSweepResetsAndRestoresSavedParameters()
         {
-            ServoDriveStandIn.Attach(1);
+            ServoDriveStandIn.Attach(2);
             Registers[ServoDriveStandIn.Address("P8-23")] = 20;
+            ServoDriveStandIn.Drives[1].Registers[ServoDriveStandIn.Address("P8-23")] = 30;
             var form = new MechanicalProConfigForm(new List<MechanicalProConfig>());
             form.Show();
+            Find<ComboBox>(form, "cbxAxis").SelectedIndex = 1;
             form.Close();
             Assert.Equal(20, Reg("P8-23"));
+            Assert.Equal(30, ServoDriveStandIn.Drives[1].Registers[ServoDriveStandIn.Address("P8-23")]);
 
             form = new MechanicalProConfigForm(new List<MechanicalProConfig>());
             form.Show();

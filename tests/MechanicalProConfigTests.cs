@@ -7,8 +7,8 @@ namespace ServoMechanicalProperties.Tests
 {
     public class MechanicalProConfigTests
     {
-        //第100个频点：通道2为通道1的一半，滞后30度
-        private static MechanicalProConfig Sweep(double startPhase)
+        //第100个频点：通道2为通道1的一半，滞后lag度
+        private static MechanicalProConfig Sweep(double startPhase, double lag = 30)
         {
             var config = new MechanicalProConfig(0);
             var command = new List<double>();
@@ -17,7 +17,7 @@ namespace ServoMechanicalProperties.Tests
             {
                 double angle = 2 * Math.PI * 100 * n / 4096 + startPhase;
                 command.Add(Math.Cos(angle));
-                feedback.Add(0.5 * Math.Cos(angle - Math.PI / 6));
+                feedback.Add(0.5 * Math.Cos(angle - lag * Math.PI / 180));
             }
             config.SamplingData.DataSampled.Add(command);
             config.SamplingData.DataSampled.Add(feedback);
@@ -25,16 +25,16 @@ namespace ServoMechanicalProperties.Tests
         }
 
         [Theory]
-        [InlineData(0)]
-        [InlineData(-Math.PI / 2)]
-        public void DataProcessGivesGainPhaseAndFrequencyWhereverTheSignalStarts(double startPhase)
+        [InlineData(0, 30)]
+        [InlineData(-Math.PI / 2, 120)]
+        public void DataProcessGivesGainPhaseAndFrequencyWhereverTheSignalStarts(double startPhase, double lag)
         {
-            var config = Sweep(startPhase);
+            var config = Sweep(startPhase, lag);
 
             config.DataProcess(true);
 
             Assert.Equal(-6.02, config.SamplingData.DataSampled[0][100], 2);
-            Assert.Equal(-30, config.SamplingData.DataSampled[1][100], 2);
+            Assert.Equal(-lag, config.SamplingData.DataSampled[1][100], 2);
             Assert.Equal(2048, config.SamplingData.Frequence.Count);
             Assert.Equal(2047 * 4000.0 / 4096, config.SamplingData.Frequence[2047], 3);
         }
