@@ -97,8 +97,8 @@ namespace ServoMechanicalProperties
                 u.I = 0.0;
                 // Twiddle step e^(-iπ/N2_1); u is multiplied by it once per j, so u runs through
                 // the stage's roots of unity.
-                w.R = (double)System.Math.Cos(System.Math.PI / N2_1);
-                w.I = -(double)System.Math.Sin(System.Math.PI / N2_1);
+                w.R = System.Math.Cos(System.Math.PI / N2_1);
+                w.I = -System.Math.Sin(System.Math.PI / N2_1);
                 for (j = 0; j <= N2_1 - 1; j++)
                 {
                     for (i = j; i <= fftN - 1; i = i + N1)
