@@ -54,12 +54,11 @@ namespace ServoMechanicalProperties
         private void InitData()
         {
             this.SampleInterval = 9;
-            this.SignalUnit = 3;
+            this.SignalUnit = (short)MeasureUnit.Velocity;
             this.StartFreq = 10;
             this.StopFreq = 1000;
             this.Amplitude = 30;
-            // Mode 2 matches MeasureMode.FCODE_CHIRP_INIT_ICMD_IFB.
-            this.Mode = 2;
+            this.Mode = (short)MeasureMode.FCODE_CHIRP_INIT_ICMD_IFB;
         }
         //正弦波配置
         public void PbChirpSinnalConfig()

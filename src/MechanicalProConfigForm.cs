@@ -131,12 +131,11 @@ namespace ServoMechanicalProperties
         {
             var list = new[]
             {
-                new ItemStruct("电流(%)".Tr(), 5),
-                new ItemStruct("速度(rpm)".Tr(), 3),
+                new ItemStruct("电流(%)".Tr(), (int)MechanicalProConfig.MeasureUnit.Current),
+                new ItemStruct("速度(rpm)".Tr(), (int)MechanicalProConfig.MeasureUnit.Velocity),
             };
             Util.InitCombox(cbxSingnalUnit, list);
-            // Selecting the speed item (value 3) runs the handler that shows the rpm amplitude
-            // box.
+            // Selecting the speed item runs the handler that shows the rpm amplitude box.
             cbxSingnalUnit.SelectedIndex = 1;
         }
 
@@ -232,9 +231,9 @@ namespace ServoMechanicalProperties
         private void cbxSignalUnit_SelectedIndexChanged(object sender, EventArgs e)
         {
             var val = Util.GetCombBoxItemValue(cbxSingnalUnit, cbxSingnalUnit.Text);
-            // Value 3 is speed and 5 is current. SplitterDistance 0 collapses the current-mode
-            // radios; the full width collapses the speed-mode radios.
-            if (val == 3)
+            // SplitterDistance 0 collapses the current-mode radios; the full width collapses the
+            // speed-mode radios.
+            if (val == (int)MechanicalProConfig.MeasureUnit.Velocity)
             {
                 nudAmplitudeOne.Visible = true;
                 nudAmplitudeTwo.Visible = false;
@@ -413,17 +412,16 @@ namespace ServoMechanicalProperties
         {
             Util.SetUIControl(cbxSampleIntreval, Config.SampleInterval);
             Util.SetUIControl(cbxSingnalUnit, Config.SignalUnit);
-            // Modes 2 and 3 are current, 4 and 5 are speed. Only the radio pair of the active unit
-            // is updated.
-            if (Config.SignalUnit == 5)
+            // Only the radio pair of the active unit is updated.
+            if (Config.SignalUnit == (int)MechanicalProConfig.MeasureUnit.Current)
             {
-                rdoCurrentOrderOne.Checked = Config.Mode == 2;
-                rdoCurrentOrderTwo.Checked = Config.Mode != 2;
+                rdoCurrentOrderOne.Checked = Config.Mode == (int)MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_ICMD_IFB;
+                rdoCurrentOrderTwo.Checked = Config.Mode != (int)MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_ICMD_IFB;
             }
             else
             {
-                rdoSpeedOrderOne.Checked = Config.Mode == 4;
-                rdoSpeedOrderTwo.Checked = Config.Mode != 4;
+                rdoSpeedOrderOne.Checked = Config.Mode == (int)MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_VCMD_IFB;
+                rdoSpeedOrderTwo.Checked = Config.Mode != (int)MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_VCMD_IFB;
             }
             Util.SetUIControl(nudStopFreq, Config.StopFreq);
         }
@@ -445,10 +443,12 @@ namespace ServoMechanicalProperties
         private void GetVal(MechanicalProConfig config)
         {
             var signaUnitVal = Util.GetCombBoxItemValue(cbxSingnalUnit, cbxSingnalUnit.Text);
-            if (signaUnitVal == 3) //转速
+            if (signaUnitVal == (int)MechanicalProConfig.MeasureUnit.Velocity) //转速
             {
                 config.Amplitude = (short) nudAmplitudeOne.Value;
-                config.Mode = rdoSpeedOrderOne.Checked ? (short) 4 : (short) 5;
+                config.Mode = rdoSpeedOrderOne.Checked
+                    ? (short) MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_VCMD_IFB
+                    : (short) MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_VCMD_VFB;
                 // The first channel is always the command, and the second follows the radio
                 // choice. Names must stay in the same order as SampleChannel.
                 config.SamplingData.SampleChannel = rdoSpeedOrderOne.Checked
@@ -461,7 +461,9 @@ namespace ServoMechanicalProperties
             else
             {
                 config.Amplitude = (short) nudAmplitudeTwo.Value;
-                config.Mode = rdoCurrentOrderOne.Checked ? (short) 2 : (short) 3;
+                config.Mode = rdoCurrentOrderOne.Checked
+                    ? (short) MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_ICMD_IFB
+                    : (short) MechanicalProConfig.MeasureMode.FCODE_CHIRP_INIT_ICMD_VFB;
                 config.SamplingData.SampleChannel = rdoCurrentOrderOne.Checked
                     ? new List<short> {515, 517}
                     : new List<short> {515, 1576}; //默认电流指令和电流反馈或者电流指令和速度反馈
