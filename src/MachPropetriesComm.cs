@@ -202,11 +202,11 @@ namespace ServoMechanicalProperties
                         byte[] buffer = new byte[] { allByteData[i * allByteNum + tempArrDataTypeLength[t] - 4], allByteData[i * allByteNum + tempArrDataTypeLength[t] - 3], 
                             allByteData[i * allByteNum + tempArrDataTypeLength[t] - 2], allByteData[i * allByteNum + tempArrDataTypeLength[t] - 1] };
 
-                        object data3;
-                        SampleConfig.ByteConvert(out data3, buffer, SampleConfig.GetDataTypeByChannelType(data.SampleChannel[t])); //转换为product（浮点型）的数据类型
+                        object value;
+                        SampleConfig.ByteConvert(out value, buffer, SampleConfig.GetDataTypeByChannelType(data.SampleChannel[t])); //转换为product（浮点型）的数据类型
                         // Goes through a string round-trip to get a double from the boxed value of
                         // whatever type it was converted to.
-                        dataSamplingList[t].Add(double.Parse(data3.ToString()));
+                        dataSamplingList[t].Add(double.Parse(value.ToString()));
                     }
                 }
             }

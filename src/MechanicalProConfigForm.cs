@@ -65,7 +65,7 @@ namespace ServoMechanicalProperties
         /// </summary>
         private readonly List<MechanicalProConfig> _configList;
   
-        private ServoParaVal _p = new ServoParaVal("P8-23", 100);
+        private ServoParaVal _sampPercent = new ServoParaVal("P8-23", 100);
 
         /// <summary>
         /// 参数微调更新开关
@@ -185,8 +185,8 @@ namespace ServoMechanicalProperties
                 return;
             }
 
-            var index = InteractiveInterface.GetAxisCount();
-            var axisList = index.ConvertAll(obj => new ItemStruct(string.Format("{0}{1}", Lang.Nation == "zh-CHS" ? "轴" : "Axis", obj + 1), obj));
+            var axes = InteractiveInterface.GetAxisCount();
+            var axisList = axes.ConvertAll(obj => new ItemStruct(string.Format("{0}{1}", Lang.Nation == "zh-CHS" ? "轴" : "Axis", obj + 1), obj));
             Util.InitCombox(cbxAxis, axisList);
             cbxAxis.SelectedIndex = 0;
         }
@@ -212,8 +212,8 @@ namespace ServoMechanicalProperties
                 return;
             }
             InteractiveInterface.WriteMultParam(SlaveAdd, _historyConfig);
-            _p.Value = _beforeSampPercent;
-            InteractiveInterface.WriteSingleParam(SlaveAdd, _p);
+            _sampPercent.Value = _beforeSampPercent;
+            InteractiveInterface.WriteSingleParam(SlaveAdd, _sampPercent);
         }
         private void cbxAxis_SelectedIndexChanged(object sender, EventArgs e)
         {
@@ -271,10 +271,10 @@ namespace ServoMechanicalProperties
                 #region 微调更新率
                 // P8-23 is saved before it is forced to 100; disabling and the form closing write
                 // the saved value back.
-                _p = InteractiveInterface.ReadSingleParam(SlaveAdd, _p);
-                _beforeSampPercent = _p.Value;
-                _p.Value = 100;
-                InteractiveInterface.WriteSingleParam(SlaveAdd, _p);
+                _sampPercent = InteractiveInterface.ReadSingleParam(SlaveAdd, _sampPercent);
+                _beforeSampPercent = _sampPercent.Value;
+                _sampPercent.Value = 100;
+                InteractiveInterface.WriteSingleParam(SlaveAdd, _sampPercent);
 
                 //前排板载,修改实际类型运行时间长(调整运行速度) --过渡方案1
                 if (InteractiveInterface.IsLaterVersion("3730"))
@@ -303,8 +303,8 @@ namespace ServoMechanicalProperties
                 btnForward.Enabled = false;
                 Config.Reset();
                 // The next enable then saves the drive's own P8-23 and not the forced 100.
-                _p.Value = _beforeSampPercent;
-                InteractiveInterface.WriteSingleParam(SlaveAdd, _p);
+                _sampPercent.Value = _beforeSampPercent;
+                InteractiveInterface.WriteSingleParam(SlaveAdd, _sampPercent);
             }
         }
 
@@ -486,7 +486,7 @@ namespace ServoMechanicalProperties
             // zeros.
             _historyConfig = list;
             // P8-23 is saved as well, so closing without enabling writes back the drive's own value.
-            _beforeSampPercent = InteractiveInterface.ReadSingleParam(SlaveAdd, _p).Value;
+            _beforeSampPercent = InteractiveInterface.ReadSingleParam(SlaveAdd, _sampPercent).Value;
         }
         #endregion
 
